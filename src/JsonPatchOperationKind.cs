@@ -1,0 +1,9 @@
+namespace Lorvinix.Sync
+{
+	public enum JsonPatchOperationKind
+	{
+		Add,
+		Remove,
+		Replace,
+	}
+}

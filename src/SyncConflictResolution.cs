@@ -1,0 +1,9 @@
+namespace Lorvinix.Sync
+{
+	public enum SyncConflictResolution
+	{
+		MergeItems,
+		OverwriteClientItem,
+		OverwriteServerItem,
+	}
+}
