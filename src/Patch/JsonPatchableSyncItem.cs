@@ -95,7 +95,7 @@ namespace Lorvinix.Sync.Patch
 			// prepare the tokens for creating the patch
 			var fromToken = (JObject) patchableItem.ToJToken(s_jsonOutputSettings);
 			PrepareJTokenForPatching(fromToken);
-			var toToken = (JObject) ToJToken(s_jsonOutputSettings);
+			var toToken = (JObject) this.ToJToken(s_jsonOutputSettings);
 			PrepareJTokenForPatching(toToken);
 
 			// create the patch

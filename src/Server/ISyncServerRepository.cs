@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Transactions;
-using ExtCollections = Libronix.Utility.Collections.Extensions;
 
 namespace Lorvinix.Sync.Server
 {

@@ -11,7 +11,7 @@ namespace Lorvinix.Sync.Server
 
         public static bool IsValidConflictResolution(string submittedItemId, SyncItem conflictingItem, SyncConflictResolution recommendation, SyncItem recommendedItem)
         {
-            if (recommendation == SyncConflictResolution.Combine)
+            if (recommendation == SyncConflictResolution.MergeItems)
                 return recommendedItem == null || (recommendedItem.Id == submittedItemId && recommendedItem.RevisionNumber.HasValue);
             else if (recommendation == SyncConflictResolution.OverwriteClientItem || recommendation == SyncConflictResolution.OverwriteServerItem)
                 return recommendedItem == null;
@@ -143,17 +143,17 @@ namespace Lorvinix.Sync.Server
                 conflict.Recommendation = SyncConflictResolution.OverwriteServerItem;
             else if (tryResolveConflict != null && tryResolveConflict(conflict))
             {
-                if (conflict.RecommendedItem != null && conflict.Recommendation == SyncConflictResolution.Combine)
+                if (conflict.RecommendedItem != null && conflict.Recommendation == SyncConflictResolution.MergeItems)
                     conflict.RecommendedItem.RevisionNumber = conflictingItem.RevisionNumber;
             }
             else
                 conflict.Recommendation = conflictingItem.ModifiedDate > submittedItem.ModifiedDate ? SyncConflictResolution.OverwriteClientItem : SyncConflictResolution.OverwriteServerItem;
-            if (!(conflict.Recommendation == SyncConflictResolution.Combine && conflict.RecommendedItem == null))
+            if (!(conflict.Recommendation == SyncConflictResolution.MergeItems && conflict.RecommendedItem == null))
             {
                 conflict.SubmittedItem = null;
                 conflict.OriginalItem = null;
             }
-            if (conflict.Recommendation == SyncConflictResolution.Combine && conflict.RecommendedItem != null)
+            if (conflict.Recommendation == SyncConflictResolution.MergeItems && conflict.RecommendedItem != null)
             {
                 if (conflict.RecommendedItem.IsEquivalentTo(submittedItem))
                     conflict.Recommendation = SyncConflictResolution.OverwriteServerItem;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using Lorvinix.Utility;
 
 namespace Lorvinix.Sync.V3
 {
@@ -113,7 +112,7 @@ namespace Lorvinix.Sync.V3
 		/// Sets the state of the given items to <see cref="SyncItemState.SubmitError"/>.
 		/// If an item is not in the {SubmittingChanges, SubmittingInitial} state, it is skipped.
 		/// </summary>
-		public void SetItemsAsSubmitError(IEnumerable<string> syncIds, string uploadId)
+		public void SetItemsAsSubmitError(IEnumerable<string> syncIds, string uploadId = null)
 		{
 			SetItemsAsSubmitErrorCore(syncIds, uploadId);
 		}

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Libronix.Utility;
-using Libronix.Utility.JsonConverters;
 using Libronix.Utility.Logging;
 using Libronix.Utility.Threading;
 using Lorvinix.Sync.Patch;

@@ -226,7 +226,7 @@ namespace Lorvinix.Sync.Client.InMemory
                             record.State = SyncClientItemState.Modified;
                             syncResult.UploadConflictCount++;
                         }
-                        else if (conflict.Recommendation == SyncConflictResolution.MergeByFieldPrecedence
+                        else if (conflict.Recommendation == SyncConflictResolution.MergeItems
                             && conflict.RecommendedItem != null)
                         {
                             // overwrite client item with merged item recommended by the server

@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using System.Diagnostics.CodeAnalysis;
 using System.Transactions;
 using Libronix.Utility;
-using Libronix.Utility.Extensions;
 
 namespace Lorvinix.Sync.Server.Database
 {
