@@ -20,6 +20,8 @@ namespace Lorvinix.Sync.Tests
 
 		protected override SyncItem CloneCore() => new NoteItem(this);
 
+		public override void ClearContent() => Text = null;
+
 		protected override void ValidateCore()
 		{
 			if (Text != null && Text.Length > 1000)
