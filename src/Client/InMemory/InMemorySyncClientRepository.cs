@@ -445,6 +445,10 @@ namespace Lorvinix.Sync.Client.InMemory
                         record.State = SyncClientItemState.Modified;
                         record.Item.RevisionNumber = (long?)null;
                     }
+
+                    // The milestones belong to the old server.
+                    m_lastPermissionMilestone = null;
+                    m_lastItemMilestone = null;
                 }
 
                 m_serverId = serverId;
