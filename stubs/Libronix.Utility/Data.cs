@@ -58,11 +58,8 @@ namespace Libronix.Utility.Data
 				return DataRecordUtility.ConvertValue<T>(command.ExecuteScalar());
 		}
 
-		public IDataReader ExecuteReader(string sql, params object[] nameValuePairs)
-		{
-			using (var command = CreateCommand(sql, nameValuePairs))
-				return command.ExecuteReader();
-		}
+		// The command stays alive with its reader; disposing the command would close the reader.
+		public IDataReader ExecuteReader(string sql, params object[] nameValuePairs) => CreateCommand(sql, nameValuePairs).ExecuteReader();
 
 		public void Dispose()
 		{
