@@ -217,5 +217,4 @@ namespace Lorvinix.Sync.Tests
 			}
 		}
 	}
-
 }
