@@ -365,6 +365,8 @@ namespace Lorvinix.Sync.V3
 
 					s_log.Error("Error while submitting items.");
 					var submitError = await HandleResponseErrorsAsync(repository, submitResponse).ConfigureAwait(false);
+					if (submitError == SyncStatus.NeedsResync)
+						return submitError;
 					if (submitError == SyncStatus.ClientError)
 					{
 						repository.SetItemsAsSubmitError(batchSyncIds);
