@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Libronix.Utility.Threading;
 using Lorvinix.Sync.Client;
 using Lorvinix.Sync.Client.InMemory;
@@ -140,7 +141,7 @@ namespace Lorvinix.Sync.Tests
 		}
 
 		[Fact]
-		public void SyncManagerSyncsClientsAndReportsFailures()
+		public async Task SyncManagerSyncsClientsAndReportsFailures()
 		{
 			var server = new SyncServer(new InMemorySyncServerRepository<NoteItem>());
 			var (client1, repository1) = CreateClient(server, "c1");
@@ -158,16 +159,16 @@ namespace Lorvinix.Sync.Tests
 			manager.Start();
 
 			repository1.CreateOrEditItem(Note("a", "from one"));
-			Assert.True(manager.SyncNowAsync(SyncPurpose.Normal, null, CancellationToken.None).Result);
-			Assert.True(manager.SyncNowAsync(SyncPurpose.Normal, null, CancellationToken.None).Result);
+			Assert.True(await manager.SyncNowAsync(SyncPurpose.Normal, null, CancellationToken.None));
+			Assert.True(await manager.SyncNowAsync(SyncPurpose.Normal, null, CancellationToken.None));
 			Assert.Equal("from one", Text(repository2, "a"));
 			Assert.Contains(SyncManagerState.Syncing, states);
 			Assert.Equal(new[] { "NoteItem" }, successes.Distinct());
 			manager.SyncNow(SyncPurpose.Normal, new[] { "Unknown" });
-			Assert.False(manager.SyncNowAsync(SyncPurpose.Normal, new[] { "Unknown" }, CancellationToken.None).Result);
+			Assert.False(await manager.SyncNowAsync(SyncPurpose.Normal, new[] { "Unknown" }, CancellationToken.None));
 
 			manager.AddClient(new SyncClient(new InMemorySyncClientRepository<DocumentItem>(null), new ThrowingService()));
-			Assert.False(manager.SyncNowAsync(SyncPurpose.Normal, null, CancellationToken.None).Result);
+			Assert.False(await manager.SyncNowAsync(SyncPurpose.Normal, null, CancellationToken.None));
 			Assert.Equal("DocumentItem", exceptions.Single().ClientName);
 			Assert.IsType<InvalidOperationException>(exceptions.Single().Exception);
 			Assert.Equal(new[] { false, false, true }, manager.SyncClientStates.Select(x => x.Failed));

@@ -55,14 +55,14 @@ namespace Lorvinix.Sync.Tests
 		}
 
 		[Fact]
-		public void UnreadableBodiesAreBadRequests()
+		public async Task UnreadableBodiesAreBadRequests()
 		{
 			using var server = new SyncWebServer<NoteItem>();
 			server.Start();
 			using var http = new System.Net.Http.HttpClient();
-			var response = http.PostAsync(new Uri(server.BaseUri, "up"), new System.Net.Http.StringContent("{ not json")).Result;
+			var response = await http.PostAsync(new Uri(server.BaseUri, "up"), new System.Net.Http.StringContent("{ not json"));
 			Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
-			Assert.Contains("does not read", response.Content.ReadAsStringAsync().Result);
+			Assert.Contains("does not read", await response.Content.ReadAsStringAsync());
 		}
 
 		/// <summary>

@@ -294,7 +294,7 @@ namespace Lorvinix.Sync.Tests
 		}
 
 		[Fact]
-		public void ErrorItemsAndInvalidItemsAndAnUnavailableServer()
+		public async Task ErrorItemsAndInvalidItemsAndAnUnavailableServer()
 		{
 			m_repository.Edit(new NoteV3("bad", "error"));
 			Assert.Equal(SyncResult.ClientError, Sync());
@@ -303,11 +303,11 @@ namespace Lorvinix.Sync.Tests
 			var invalid = new MemoryV3Repository();
 			var server = new MemoryDocumentClient();
 			server.Items["x"] = new InvalidSyncItem("x", new[] { "too long" }, false, 1, 1, TestDates.At(1), null);
-			Assert.Equal(SyncResult.ServerError, new NotesV3Client(invalid, server).SyncAsync(SyncPurpose.Normal, SyncRestrictions.None, new WorkState()).Result);
+			Assert.Equal(SyncResult.ServerError, await new NotesV3Client(invalid, server).SyncAsync(SyncPurpose.Normal, SyncRestrictions.None, new WorkState()));
 			Assert.Equal(SyncItemState.DownloadError, invalid.Records["x"].State);
 
 			m_server.Unavailable = true;
-			Assert.Equal(SyncResult.ServerUnavailable, new NotesV3Client(new MemoryV3Repository(), m_server).SyncAsync(SyncPurpose.Normal, SyncRestrictions.None, new WorkState()).Result);
+			Assert.Equal(SyncResult.ServerUnavailable, await new NotesV3Client(new MemoryV3Repository(), m_server).SyncAsync(SyncPurpose.Normal, SyncRestrictions.None, new WorkState()));
 			Assert.Equal(SyncResult.ServerUnavailable, Sync());
 		}
 
@@ -357,13 +357,13 @@ namespace Lorvinix.Sync.Tests
 		}
 
 		[Fact]
-		public void SyncManagerRunsAV3Client()
+		public async Task SyncManagerRunsAV3Client()
 		{
 			m_repository.Edit(new NoteV3("a", "managed"));
 			using var manager = new SyncManager { SyncDownloadInterval = null };
 			manager.AddClient((ISyncClient) m_client);
 			manager.Start();
-			Assert.True(manager.SyncNowAsync(SyncPurpose.Normal, new[] { "NotesV3" }, CancellationToken.None).Result);
+			Assert.True(await manager.SyncNowAsync(SyncPurpose.Normal, new[] { "NotesV3" }, CancellationToken.None));
 			Assert.Equal("managed", ((NoteV3) m_server.Items["a"]).Text);
 		}
 	}
