@@ -93,7 +93,7 @@ namespace Libronix.Utility.Json
 		private static JsonSerializer CreateSerializer(JsonInputSettings settings) => JsonSerializer.Create(new JsonSerializerSettings
 		{
 			DateParseHandling = DateParseHandling.None,
-			MissingMemberHandling = settings != null && !settings.IgnoresExtraProperties ? MissingMemberHandling.Error : MissingMemberHandling.Ignore,
+			MissingMemberHandling = settings == null || !settings.IgnoresExtraProperties ? MissingMemberHandling.Error : MissingMemberHandling.Ignore,
 			Converters = settings?.Converters?.ToList() ?? new List<JsonConverter>(),
 		});
 
