@@ -74,6 +74,13 @@ namespace Lorvinix.Sync.Tests
 			var page2 = server.GetLatestItems(c1, After(page1), null);
 			Assert.Equal(Enumerable.Range(100, 50).Select(i => "n" + i.ToString("000")), page2.Items.Select(x => x.Id));
 			Assert.Equal("2", page2.ItemMilestone.ToString());
+
+			// Large items stop a download at about 250,000 bytes of JSON.
+			var large = CreateServer<DocumentItem>(simple);
+			Submit(large, c1, Enumerable.Range(0, 100).Select(i => new DocumentItem { Id = "d" + i.ToString("000"), Body = DocumentItem.LongText('x'), ModifiedDate = TestDates.At(1) }));
+			var capped = large.GetLatestItems(c1, null, null).Items.ToList();
+			Assert.InRange(capped.Count, 2, 99);
+			Assert.InRange(capped.Sum(x => x.ToString().Length), 250000, 250000 + 3100);
 		}
 
 		[Theory]
