@@ -2,7 +2,6 @@
 // web service client over HttpClient, with only the members that the sync library calls.
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -37,7 +36,8 @@ namespace Libronix.Utility.Net
 		public Uri Uri { get; }
 		internal HttpMethod Method { get; set; } = HttpMethod.Get;
 		internal bool CompressesContent { get; set; }
-		internal byte[] Content { get; set; }
+		internal object Content { get; set; }
+		internal JsonOutputSettings ContentSettings { get; set; }
 		internal WebHeaderCollection Headers { get; } = new WebHeaderCollection();
 
 		public WebServiceRequestBase WithAdditionalHeaders(WebHeaderCollection headers)
@@ -70,7 +70,8 @@ namespace Libronix.Utility.Net
 
 		public AutoWebServiceRequest<T> WithJsonContent(object content, JsonOutputSettings settings)
 		{
-			Content = Encoding.UTF8.GetBytes(content.ToJson(settings));
+			Content = content;
+			ContentSettings = settings;
 			return this;
 		}
 
@@ -88,7 +89,7 @@ namespace Libronix.Utility.Net
 					message.Headers.TryAddWithoutValidation(name, Headers[name]);
 				if (Content != null)
 				{
-					byte[] content = CompressesContent ? Compress(Content) : Content;
+					byte[] content = CompressesContent ? Content.ToCompressedJson(ContentSettings) : Encoding.UTF8.GetBytes(Content.ToJson(ContentSettings));
 					message.Content = new ByteArrayContent(content);
 					message.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json") { CharSet = "utf-8" };
 					if (CompressesContent)
@@ -120,14 +121,6 @@ namespace Libronix.Utility.Net
 				}
 				return result;
 			}
-		}
-
-		private static byte[] Compress(byte[] data)
-		{
-			var stream = new MemoryStream();
-			using (var gzip = new GZipStream(stream, CompressionMode.Compress))
-				gzip.Write(data, 0, data.Length);
-			return stream.ToArray();
 		}
 
 		private static readonly HttpClient s_client = new HttpClient();
