@@ -23,8 +23,11 @@ namespace Libronix.Utility.Logging
 		private void Write(string level, bool isEnabled, string format, object[] args)
 		{
 			if (isEnabled)
-				Console.Error.WriteLine("{0} {1}: {2}", level, m_name, args.Length == 0 ? format : string.Format(CultureInfo.InvariantCulture, format, args));
+				Console.Error.WriteLine("{0} {1}: {2}", level, m_name, Format(format, args));
 		}
+
+		// A message without arguments is written as it is, so it may hold braces.
+		internal static string Format(string format, object[] args) => args.Length == 0 ? format : string.Format(CultureInfo.InvariantCulture, format, args);
 
 		private readonly string m_name;
 	}
@@ -42,7 +45,7 @@ namespace Libronix.Utility.Logging
 
 		private static IDisposable Timed(Action<string, object[]> log, string format, object[] args)
 		{
-			string message = args.Length == 0 ? format : string.Format(CultureInfo.InvariantCulture, format, args);
+			string message = Logger.Format(format, args);
 			log(message, Array.Empty<object>());
 			var stopwatch = Stopwatch.StartNew();
 			return Scope.Create(() => log("{0} ({1} ms)", new object[] { message, stopwatch.ElapsedMilliseconds }));

@@ -22,6 +22,16 @@ namespace Lorvinix.Sync.Tests
 			return (new SyncClient(repository, service), repository);
 		}
 
+		// A sync URI on 127.0.0.1 at a port that nothing listens on.
+		static Uri FreeLoopbackUri()
+		{
+			var probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			var uri = new Uri("http://127.0.0.1:" + ((IPEndPoint) probe.LocalEndpoint).Port + "/sync/");
+			probe.Stop();
+			return uri;
+		}
+
 		static SyncClientSyncResult Sync(SyncClient client) => client.Sync(SyncPurpose.Normal, SyncRestrictions.None, new WorkState());
 
 		[Theory]
@@ -72,10 +82,7 @@ namespace Lorvinix.Sync.Tests
 		{
 			public FixedAnswer(HttpStatusCode status, string body)
 			{
-				var probe = new TcpListener(IPAddress.Loopback, 0);
-				probe.Start();
-				Uri = new Uri("http://127.0.0.1:" + ((IPEndPoint) probe.LocalEndpoint).Port + "/sync/");
-				probe.Stop();
+				Uri = FreeLoopbackUri();
 				m_listener.Prefixes.Add(Uri.AbsoluteUri);
 				m_listener.Start();
 				Task.Run(async () =>
@@ -123,11 +130,7 @@ namespace Lorvinix.Sync.Tests
 				Assert.Contains("no such client", exception.Message);
 			}
 
-			var probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			var closed = new Uri("http://127.0.0.1:" + ((IPEndPoint) probe.LocalEndpoint).Port + "/sync/");
-			probe.Stop();
-			var refused = Assert.Throws<SyncClientException>(() => new JsonSyncService<NoteItem>(closed, "c1", new WebServiceRequestSettings()).Connect(null));
+			var refused = Assert.Throws<SyncClientException>(() => new JsonSyncService<NoteItem>(FreeLoopbackUri(), "c1", new WebServiceRequestSettings()).Connect(null));
 			Assert.IsType<WebServiceException>(refused.InnerException);
 		}
 	}
