@@ -327,7 +327,7 @@ namespace Lorvinix.Sync.V3
 			{
 				shouldRetry = false;
 
-				foreach (var batch in GetBatchedItemsToSubmit(repository, includeErrorItems, maxItemCountToSubmit))
+				foreach (var batch in GetBatchedItemsToSubmit(repository, includeErrorItems, maxItemCountToSubmit).Select(x => x.Where(y => !itemsToSkip.Contains(y.RenderedSyncId)).ToReadOnlyCollection()))
 				{
 					if (workState.Canceled)
 						return SyncStatus.ClientError;

@@ -15,7 +15,11 @@ namespace Lorvinix.Sync.Tests
 {
 	sealed class WorkState : IWorkState
 	{
-		public bool Canceled => false;
+		public WorkState(Func<bool> canceled = null) => m_canceled = canceled;
+
+		public bool Canceled => m_canceled?.Invoke() ?? false;
+
+		readonly Func<bool> m_canceled;
 	}
 
 	public class ClientTests

@@ -79,7 +79,7 @@ namespace Lorvinix.Sync.Tests
 			return Task.FromResult(response);
 		}
 
-		// Accepts an upload and reports its result in the next latest items: "error" texts are errors,
+		// Refuses as too large an upload past the limit or with a "huge" text. Accepts an upload and reports its result in the next latest items: "error" texts are errors,
 		// a stale version is a conflict whose recommended item joins both texts.
 		protected override Task<UploadItemsResponse> SubmitItemsAsyncCore(string serverId, string clientId, IEnumerable<V3SyncItem> items)
 		{
@@ -88,7 +88,7 @@ namespace Lorvinix.Sync.Tests
 			if (!CheckRequest(serverId, response))
 				return Task.FromResult(response);
 			UploadSizes.Add(notes.Count);
-			if (notes.Count > MaxItemsPerUpload)
+			if (notes.Count > MaxItemsPerUpload || notes.Any(x => x.Text == "huge"))
 			{
 				response.RequestEntityTooLarge = true;
 				return Task.FromResult(response);
@@ -354,6 +354,19 @@ namespace Lorvinix.Sync.Tests
 			m_repository.Edit(new NoteV3("n0", "too big"));
 			Assert.Equal(SyncResult.ClientError, Sync());
 			Assert.Equal(SyncItemState.SubmitError, m_repository.Records["n0"].State);
+		}
+
+		[Fact]
+		public void RetryingErrorsSkipsAnItemTooLargeEvenAlone()
+		{
+			m_repository.Edit(new NoteV3("big", "huge"));
+			m_repository.Edit(new NoteV3("a", "a"));
+			var workState = new WorkState(() => m_server.UploadSizes.Count > 10);
+
+			Assert.Equal(SyncResult.ClientError, m_client.SyncAsync(SyncPurpose.RetryErrors, SyncRestrictions.None, workState).Result);
+			Assert.Equal(new[] { 2, 1, 1 }, m_server.UploadSizes);
+			Assert.Equal(new[] { "a" }, m_server.Items.Keys);
+			Assert.Equal(SyncItemState.SubmitError, m_repository.Records["big"].State);
 		}
 
 		[Fact]
