@@ -357,13 +357,13 @@ namespace Lorvinix.Sync.Tests
 		}
 
 		[Fact]
-		public void RetryingErrorsSkipsAnItemTooLargeEvenAlone()
+		public async Task RetryingErrorsSkipsAnItemTooLargeEvenAlone()
 		{
 			m_repository.Edit(new NoteV3("big", "huge"));
 			m_repository.Edit(new NoteV3("a", "a"));
 			var workState = new WorkState(() => m_server.UploadSizes.Count > 10);
 
-			Assert.Equal(SyncResult.ClientError, m_client.SyncAsync(SyncPurpose.RetryErrors, SyncRestrictions.None, workState).Result);
+			Assert.Equal(SyncResult.ClientError, await m_client.SyncAsync(SyncPurpose.RetryErrors, SyncRestrictions.None, workState));
 			Assert.Equal(new[] { 2, 1, 1 }, m_server.UploadSizes);
 			Assert.Equal(new[] { "a" }, m_server.Items.Keys);
 			Assert.Equal(SyncItemState.SubmitError, m_repository.Records["big"].State);
