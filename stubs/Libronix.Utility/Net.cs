@@ -78,7 +78,7 @@ namespace Libronix.Utility.Net
 		public T GetResponse(IWorkState state) => GetResponseAsync(state).GetAwaiter().GetResult();
 
 		// Sets the response's property named after the HTTP status: a bool to true, a string to the body,
-		// any other type to the body read as JSON.
+		// any other type to the body read as JSON (a WebServiceException when it does not read).
 		public async Task<T> GetResponseAsync(IWorkState state)
 		{
 			using (var cancellation = new CancellationTokenSource())
@@ -117,7 +117,16 @@ namespace Libronix.Utility.Net
 					else if (property.PropertyType == typeof(string))
 						property.SetValue(result, body);
 					else
-						property.SetValue(result, typeof(JsonUtility).GetMethod(nameof(JsonUtility.FromJson)).MakeGenericMethod(property.PropertyType).Invoke(null, new object[] { body, m_inputSettings }));
+					{
+						try
+						{
+							property.SetValue(result, typeof(JsonUtility).GetMethod(nameof(JsonUtility.FromJson)).MakeGenericMethod(property.PropertyType).Invoke(null, new object[] { body, m_inputSettings }));
+						}
+						catch (TargetInvocationException ex)
+						{
+							throw new WebServiceException("The response does not read: " + ex.InnerException.Message, ex.InnerException);
+						}
+					}
 				}
 				return result;
 			}

@@ -101,7 +101,7 @@ namespace Lorvinix.Sync.WebServer
 				}
 				Respond(context, HttpStatusCode.OK, answer.ToJson(SyncJsonUtility.CreateOutputSettings<TSyncItem>()));
 			}
-			catch (Exception ex) when (ex is JsonException || ex is InvalidDataException)
+			catch (Exception ex) when (ex is JsonException || ex is InvalidDataException || ex is FormatException)
 			{
 				Respond(context, HttpStatusCode.BadRequest, "The request body does not read: " + ex.Message);
 			}

@@ -64,13 +64,15 @@ namespace Lorvinix.Sync.Tests
 			Assert.Empty(repository2.GetItems());
 		}
 
-		[Fact]
-		public async Task UnreadableBodiesAreBadRequests()
+		[Theory]
+		[InlineData("up", "{ not json")]
+		[InlineData("down", "{\"itemMilestone\": 12}")]
+		public async Task UnreadableBodiesAreBadRequests(string path, string body)
 		{
 			using var server = new SyncWebServer<NoteItem>();
 			server.Start();
-			using var http = new System.Net.Http.HttpClient();
-			var response = await http.PostAsync(new Uri(server.BaseUri, "up"), new System.Net.Http.StringContent("{ not json"));
+			using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+			var response = await http.PostAsync(new Uri(server.BaseUri, path), new System.Net.Http.StringContent(body));
 			Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
 			Assert.Contains("does not read", await response.Content.ReadAsStringAsync());
 		}
@@ -109,15 +111,16 @@ namespace Lorvinix.Sync.Tests
 		[InlineData(HttpStatusCode.Unauthorized, "", SyncClientExceptionErrorKind.Unauthorized)]
 		[InlineData(HttpStatusCode.ServiceUnavailable, "", SyncClientExceptionErrorKind.ServiceUnavailable)]
 		[InlineData(HttpStatusCode.BadRequest, "bad", SyncClientExceptionErrorKind.Other)]
-		[InlineData(HttpStatusCode.OK, "{\"v\":7,\"serverId\":\"s\"}", SyncClientExceptionErrorKind.Other)]
-		public void ConnectFailuresAreSyncClientExceptions(HttpStatusCode status, string body, SyncClientExceptionErrorKind kind)
+		[InlineData(HttpStatusCode.OK, "{\"v\":7,\"serverId\":\"s\"}", SyncClientExceptionErrorKind.Other, "Unsupported version 7")]
+		[InlineData(HttpStatusCode.OK, "not json", SyncClientExceptionErrorKind.Other, "does not read")]
+		public void ConnectFailuresAreSyncClientExceptions(HttpStatusCode status, string body, SyncClientExceptionErrorKind kind, string message = null)
 		{
 			using var answer = new FixedAnswer(status, body);
 			var service = new JsonSyncService<NoteItem>(answer.Uri, "c1", new WebServiceRequestSettings());
 			var exception = Assert.Throws<SyncClientException>(() => service.Connect(new WorkState()));
 			Assert.Equal(kind, exception.ErrorKind);
-			if (status == HttpStatusCode.OK)
-				Assert.Contains("Unsupported version 7", exception.Message);
+			if (message != null)
+				Assert.Contains(message, exception.Message);
 		}
 
 		[Fact]
