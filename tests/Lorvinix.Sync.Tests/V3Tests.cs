@@ -79,8 +79,9 @@ namespace Lorvinix.Sync.Tests
 			return Task.FromResult(response);
 		}
 
-		// Refuses as too large an upload past the limit or with a "huge" text. Accepts an upload and reports its result in the next latest items: "error" texts are errors,
-		// a stale version is a conflict whose recommended item joins both texts.
+		// Refuses as too large an upload past the limit or with a "huge" text. Accepts an upload and reports
+		// its result in the next latest items: "error" texts are errors, a stale version is a conflict whose
+		// recommended item joins both texts.
 		protected override Task<UploadItemsResponse> SubmitItemsAsyncCore(string serverId, string clientId, IEnumerable<V3SyncItem> items)
 		{
 			var response = new UploadItemsResponse();
