@@ -150,7 +150,7 @@ namespace Lorvinix.Sync.Client
                             {
                                 triedFullUpload = true;
                                 submitItems = m_repository.GatherModifiedItems(SyncOptions.None, state);
-                                submitSettings.CanPatch = m_canPatch;
+                                submitSettings.CanPatch = usePatchingUpload;
                             }
                         }
 
@@ -286,7 +286,7 @@ namespace Lorvinix.Sync.Client
                         continue;
 
                     var leakedItemIds = new HashSet<string>();
-                    SyncMilestones lastKnownMilestones = m_repository.GetLastKnownMilestones();
+                    SyncMilestones lastKnownMilestones = m_repository.GetLastKnownMilestones() ?? new SyncMilestones();
                     m_log.Debug("Got last known milestones: {0}", lastKnownMilestones);
 
                     if (state.Canceled)

@@ -22,6 +22,21 @@ namespace Lorvinix.Sync.Tests
 		readonly Func<bool> m_canceled;
 	}
 
+	// A caller's store that answers no milestones at all before its first download.
+	sealed class FirstSyncRepository : InMemorySyncClientRepository<NoteItem>
+	{
+		public FirstSyncRepository(string serverId)
+			: base(serverId)
+		{
+		}
+
+		protected override SyncMilestones GetLastKnownMilestonesCore()
+		{
+			var milestones = base.GetLastKnownMilestonesCore();
+			return milestones.ItemMilestone == null && milestones.PermissionMilestone == null ? null : milestones;
+		}
+	}
+
 	public class ClientTests
 	{
 		static readonly IWorkState State = new WorkState();
@@ -52,6 +67,9 @@ namespace Lorvinix.Sync.Tests
 			var download = Sync(client2);
 			Assert.Equal((1, 0), (download.DownloadSuccessCount, download.UploadSuccessCount));
 			Assert.Equal(1, repository2.GetItems().Single().RevisionNumber);
+			var first = new FirstSyncRepository(server.ServerId);
+			Assert.Equal(1, new SyncClient(first, new InMemorySyncService(server) { ClientId = "c3" }).Sync(SyncPurpose.Normal, SyncRestrictions.None, State).DownloadSuccessCount);
+			Assert.Equal("hello", first.GetItems().Single().Text);
 
 			repository2.CreateOrEditItem(Note("a", "edited", 2));
 			Sync(client2);

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Libronix.Utility.Data;
 using Libronix.Utility.Json;
+using Libronix.Utility.Threading;
 using Lorvinix.Sync.Client;
 using Lorvinix.Sync.Client.InMemory;
 using Lorvinix.Sync.Client.Sqlite;
@@ -90,6 +92,30 @@ namespace Lorvinix.Sync.Tests
 
 		readonly string m_path;
 		readonly bool m_supportsPatching;
+	}
+
+	/// <summary>
+	/// Hands each call on to a service and records whether each submit allows patches.
+	/// </summary>
+	sealed class SubmitRecordingService : ISyncService
+	{
+		public SubmitRecordingService(ISyncService service) => m_service = service;
+
+		public List<bool> SubmitCanPatch { get; } = new List<bool>();
+		public string ServerId => m_service.ServerId;
+		public void Connect(IWorkState state) => m_service.Connect(state);
+		public void Disconnect(IWorkState state) => m_service.Disconnect(state);
+
+		public SyncSubmitResult<SyncItem> SubmitItems(IEnumerable<SyncItem> items, SyncSubmitItemsSettings settings, IWorkState state)
+		{
+			SubmitCanPatch.Add(settings.CanPatch);
+			return m_service.SubmitItems(items, settings, state);
+		}
+
+		public SyncLatestItemsResult<SyncItem> GetLatestItems(SyncMilestones milestones, SyncLatestItemsSettings settings, IWorkState state) =>
+			m_service.GetLatestItems(milestones, settings, state);
+
+		readonly ISyncService m_service;
 	}
 
 	public sealed class SqliteTests : IDisposable
@@ -182,7 +208,9 @@ namespace Lorvinix.Sync.Tests
 			var other = new InMemorySyncClientRepository<DocumentItem>(server.ServerId);
 
 			repository.Save(new DocumentItem { Id = "d", Title = "one", Body = DocumentItem.LongText('a'), ModifiedDate = TestDates.At(1) });
-			Sync(repository, server, "sqlite");
+			var service = new SubmitRecordingService(new InMemorySyncService(server) { ClientId = "sqlite" });
+			var client = new SyncClient(repository, service);
+			client.Sync(SyncPurpose.Normal, SyncRestrictions.None, new WorkState());
 			Sync(other, server, "memory");
 			using (var connector = SqliteNoteRepository<NoteItem>.CreateConnector(path))
 			{
@@ -196,7 +224,9 @@ namespace Lorvinix.Sync.Tests
 			edited.Title = "two";
 			edited.ModifiedDate = TestDates.At(2);
 			repository.Save(edited);
-			Assert.Equal(1, Sync(repository, server, "sqlite").UploadSuccessCount);
+			Assert.Equal(1, client.Sync(SyncPurpose.Normal, SyncRestrictions.None, new WorkState()).UploadSuccessCount);
+			// Patches are allowed only once the store knows an item milestone.
+			Assert.Equal(new[] { false, true }, service.SubmitCanPatch);
 			Sync(other, server, "memory");
 			Assert.Equal("two", other.GetItems().Single().Title);
 
