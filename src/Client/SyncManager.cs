@@ -215,7 +215,7 @@ namespace Lorvinix.Sync.Client
 			lock (m_lock)
 			{
 				m_mismatchBehavior = mismatchBehavior;
-				m_pendingSyncSettings = SyncSettings.Create(SyncPurpose.Refresh);
+				m_pendingSyncSettings = SyncSettings.Merge(m_pendingSyncSettings, SyncSettings.Create(SyncPurpose.Refresh), null);
 			}
 		}
 
@@ -505,6 +505,11 @@ namespace Lorvinix.Sync.Client
 							// An alternative would be to pass syncCompletionSource if it there is no pending sync; however that would add complexity
 							// For now, let's only report when we actually have a result of this invokation, instead of trying to merge it with a later sync
 							SetPendingSyncWithinLock(m_webExceptionRetryDelay, syncCompletionSource, null);
+						}
+						else
+						{
+							// No retry will follow, so report the failure now.
+							syncCompletionSource?.SetResult(false);
 						}
 
 						atLeastOneClientFailed = true;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Libronix.Utility.Threading;
@@ -153,13 +154,19 @@ namespace Lorvinix.Sync.Tests
 
 		sealed class ThrowingService : ISyncService
 		{
+			public ThrowingService(Action connect = null) => m_connect = connect;
 			public string ServerId => null;
-			public void Connect(IWorkState state) => throw new InvalidOperationException("Service is broken.");
+			public void Connect(IWorkState state)
+			{
+				m_connect?.Invoke();
+				throw new InvalidOperationException("Service is broken.");
+			}
 			public SyncSubmitResult<SyncItem> SubmitItems(IEnumerable<SyncItem> items, SyncSubmitItemsSettings settings, IWorkState state) => throw new InvalidOperationException();
 			public SyncLatestItemsResult<SyncItem> GetLatestItems(SyncMilestones milestones, SyncLatestItemsSettings settings, IWorkState state) => throw new InvalidOperationException();
 			public void Disconnect(IWorkState state)
 			{
 			}
+			readonly Action m_connect;
 		}
 
 		[Fact]
@@ -198,6 +205,35 @@ namespace Lorvinix.Sync.Tests
 			manager.Dispose();
 			Assert.Equal(SyncManagerState.Stopped, manager.State);
 			Assert.Equal(SyncManagerState.Stopped, states.Last());
+
+			// An awaited sync still completes when mismatch detection is asked for while it waits.
+			using var entered = new ManualResetEventSlim();
+			using var gate = new ManualResetEventSlim();
+			using (var waiting = new SyncManager { SyncDownloadInterval = null })
+			{
+				waiting.AddClient(new SyncClient(new InMemorySyncClientRepository<DocumentItem>(null), new ThrowingService(() => { entered.Set(); gate.Wait(); })));
+				waiting.Start();
+				var running = waiting.SyncNowAsync(SyncPurpose.Normal, null, CancellationToken.None);
+				entered.Wait();
+				var queued = waiting.SyncNowAsync(SyncPurpose.Normal, null, CancellationToken.None);
+				waiting.DetectMismatchesOnNextSync(SyncMismatchBehavior.Report);
+				gate.Set();
+				Assert.False(await running);
+				Assert.Same(queued, await Task.WhenAny(queued, Task.Delay(10000)));
+				Assert.False(await queued);
+			}
+
+			// A shutdown sync that cannot connect is not retried and reports the failure.
+			var offline = new InMemorySyncClientRepository<NoteItem>(null);
+			offline.CreateOrEditItem(Note("b", "unsent"));
+			using (var shutdown = new SyncManager { SyncDownloadInterval = null })
+			{
+				shutdown.AddClient(new SyncClient(offline, new ThrowingService(() => throw new WebException("No connection.", WebExceptionStatus.ConnectFailure))));
+				shutdown.Start();
+				var sync = shutdown.SyncNowAsync(SyncPurpose.Shutdown, null, CancellationToken.None);
+				Assert.Same(sync, await Task.WhenAny(sync, Task.Delay(10000)));
+				Assert.False(await sync);
+			}
 		}
 
 		[Fact]
