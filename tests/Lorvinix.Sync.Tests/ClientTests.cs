@@ -91,6 +91,14 @@ namespace Lorvinix.Sync.Tests
 			Assert.Equal(1, Sync(client1).DownloadSuccessCount);
 			Assert.Empty(repository1.GetItems());
 			Assert.Empty(repository2.GetItems());
+
+			// A deletion that reads as a plain sync item still removes a synced item.
+			repository1.CreateOrEditItem(Note("f", "future", 40));
+			Sync(client1);
+			var integrated = new SyncClientSyncResult();
+			repository1.IntegrateLatestItems(new SyncItem[] { new FutureSyncItem { Id = "f", RevisionNumber = 9, IsDeleted = true, ModifiedDate = TestDates.At(41) } }, null, integrated, State);
+			Assert.Equal((1, 0), (integrated.DownloadSuccessCount, integrated.DownloadErrorCount));
+			Assert.Empty(repository1.GetItems());
 		}
 
 		[Fact]

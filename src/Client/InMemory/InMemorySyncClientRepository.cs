@@ -335,7 +335,7 @@ namespace Lorvinix.Sync.Client.InMemory
                             // so if we formerly got this item, we won't get it again.
                             continue; // goto next item
                         }
-                        else if (item == null
+                        else if ((item == null && !syncItem.IsDeleted)
                             || syncItem.RevisionNumber == null
                             || (syncItem.RevisionNumber < record.Item.RevisionNumber))
                         {
