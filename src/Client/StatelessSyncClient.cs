@@ -26,15 +26,18 @@ namespace Lorvinix.Sync.Client
 		public ReadOnlyCollection<TSyncItem> GetItems(IEnumerable<string> itemIds, bool isDeleted = false)
 		{
 			m_syncService.Connect(null);
-			var result = m_syncService.GetLatestItems(new SyncMilestones
+			SyncLatestItemsResult<SyncItem> result;
+			using (Scope.Create(() => m_syncService.Disconnect(null)))
 			{
-				ItemMilestone = SyncMilestone.FromRevisionNumberAndItemId(long.MaxValue, null),
-			}, new SyncLatestItemsSettings
-			{
-				RequestedItemIds = itemIds,
-				IncludeFullTombstones = isDeleted,
-			}, null);
-			m_syncService.Disconnect(null);
+				result = m_syncService.GetLatestItems(new SyncMilestones
+				{
+					ItemMilestone = SyncMilestone.FromRevisionNumberAndItemId(long.MaxValue, null),
+				}, new SyncLatestItemsSettings
+				{
+					RequestedItemIds = itemIds,
+					IncludeFullTombstones = isDeleted,
+				}, null);
+			}
 			return result.Items.EmptyIfNull().Where(x => x.IsDeleted == isDeleted).Cast<TSyncItem>().ToReadOnlyCollection();
 		}
 
@@ -78,8 +81,11 @@ namespace Lorvinix.Sync.Client
 				item.ModifiedDate = modifiedDate;
 
 			m_syncService.Connect(null);
-			var result = m_syncService.SubmitItems(itemsToUpdate, new SyncSubmitItemsSettings { CanPatch = false }, null);
-			m_syncService.Disconnect(null);
+			SyncSubmitResult<SyncItem> result;
+			using (Scope.Create(() => m_syncService.Disconnect(null)))
+			{
+				result = m_syncService.SubmitItems(itemsToUpdate, new SyncSubmitItemsSettings { CanPatch = false }, null);
+			}
 			retval.Errors = result.Errors;
 			retval.Conflicts = result.Conflicts;
 			retval.NewRevisionNumber = result.NewRevisionNumber;

@@ -21,10 +21,18 @@ namespace Lorvinix.Sync.Client.Sqlite
 
 			if (!m_syncInfoVerified)
 			{
-				using (m_connector.BeginTransaction())
+				try
 				{
-					SqliteSyncClientRepositoryUtility.VerifySyncInfoTable(m_connector, SyncInfoTableName);
-					m_connector.CommitTransaction();
+					using (m_connector.BeginTransaction())
+					{
+						SqliteSyncClientRepositoryUtility.VerifySyncInfoTable(m_connector, SyncInfoTableName);
+						m_connector.CommitTransaction();
+					}
+				}
+				catch
+				{
+					CloseConnection();
+					throw;
 				}
 				m_syncInfoVerified = true;
 			}
