@@ -48,6 +48,9 @@ namespace Lorvinix.Sync.Tests
 			Assert.Equal(("three", 3L), (((NoteItem) conflict.ConflictingItem).Text, conflict.ConflictingItem.RevisionNumber.Value));
 			// A stale but newer edit overwrites the server's item.
 			Assert.Equal(4, Submit(server, c1, new[] { Note("a", "newest", 1, 9) }).NewRevisionNumber);
+			// The database repository neither adds nor updates an item whose revision is the marker -999.
+			if (!simple)
+				Assert.Null(Submit(server, c1, new[] { Note("a", "marker", -999, 10) }).SuccessfulItemIds);
 
 			var delta = server.GetLatestItems(c2, After(latest), null);
 			Assert.Equal(("newest", 4L), (((NoteItem) delta.Items.Single()).Text, delta.Items.Single().RevisionNumber.Value));

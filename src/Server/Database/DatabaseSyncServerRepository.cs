@@ -131,7 +131,7 @@ namespace Lorvinix.Sync.Server.Database
 						// conflicts (so that it can patch items which the server has not even seen)
 						TSyncItem itemToSubmit = default(TSyncItem);
 						if (item.RevisionNumber == -999)
-							itemToSubmit = item;
+							continue;
 
 						// if the client is trying to add a new item (EVEN IF it's marked as a deletion),
 						// we can just add it with no problems
