@@ -131,7 +131,8 @@ namespace Lorvinix.Sync.Server.InMemory
 						.Where(permission => !(SyncMilestone.FromRevisionNumberAndItemId(permission.RevisionNumber, permission.ItemId) <= milestones.PermissionMilestone))   // that are after the client's permission milestone
 						.GroupBy(permission => permission.ItemId)      // grouped by item ID
 						.Select(group => group.OrderByDescending(permission => permission.RevisionNumber).First())     // that have the highest revision number within their group (that is, the item's latest permissions)
-						.Select(permission => new SyncPermission { Id = permission.ItemId, RevisionNumber = permission.RevisionNumber, HasAccess = permission.HasAccess });  // as SyncPermission objects
+						.Select(permission => new SyncPermission { Id = permission.ItemId, RevisionNumber = permission.RevisionNumber, HasAccess = permission.HasAccess })  // as SyncPermission objects
+						.ToList();  // loaded here, inside the lock
 				}
 
 				// get all items
