@@ -1,6 +1,6 @@
 /*
  * Extension helpers for copying sync items: one copies and sets a new revision number, the other
- * copies only when the item is non-null. Both rely on Clone returning the same derived type, and
+ * only copies. Both give null for a null item, rely on Clone returning the same derived type, and
  * the cast throws otherwise.
  */
 using JetBrains.Annotations;
@@ -13,9 +13,10 @@ namespace Lorvinix.Sync
         public static TSyncItem CloneWithRevisionNumber<TSyncItem>([CanBeNull] this TSyncItem item, long? revisionNumber) where TSyncItem : SyncItem
         {
             // The revision number is set on the object Clone returned, leaving the receiver's own
-            // RevisionNumber unchanged.
-            TSyncItem result = (TSyncItem) item.Clone();
-            result.RevisionNumber = revisionNumber;
+            // RevisionNumber unchanged; a null item gives null.
+            TSyncItem result = (TSyncItem) item?.Clone();
+            if (result != null)
+                result.RevisionNumber = revisionNumber;
             return result;
         }
 

@@ -66,6 +66,7 @@ namespace Lorvinix.Sync.Tests
 			Assert.Throws<SyncItemException>(() => new NoteItem { Id = "bad id" }.Validate());
 			Assert.Throws<SyncItemException>(() => new NoteItem { Text = new string('t', 1001) }.Validate());
 
+			Assert.Null(((NoteItem) null).CloneWithRevisionNumber(4));
 			var other = (NoteItem) note.Clone();
 			Assert.True(note.IsEquivalentTo(other));
 			other.RevisionNumber = 4;
