@@ -365,7 +365,7 @@ namespace Lorvinix.Sync.V3
 
 					s_log.Error("Error while submitting items.");
 					var submitError = await HandleResponseErrorsAsync(repository, submitResponse).ConfigureAwait(false);
-					if (submitError == SyncStatus.NeedsResync)
+					if (submitError != SyncStatus.ClientError)
 						return submitError;
 					if (submitError == SyncStatus.ClientError)
 					{

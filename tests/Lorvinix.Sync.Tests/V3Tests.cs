@@ -310,6 +310,9 @@ namespace Lorvinix.Sync.Tests
 			m_server.Unavailable = true;
 			Assert.Equal(SyncResult.ServerUnavailable, await new NotesV3Client(new MemoryV3Repository(), m_server).SyncAsync(SyncPurpose.Normal, SyncRestrictions.None, new WorkState()));
 			Assert.Equal(SyncResult.ServerUnavailable, Sync());
+			m_repository.Edit(new NoteV3("later", "l"));
+			Assert.Equal(SyncResult.ServerUnavailable, await m_client.SyncAsync(SyncPurpose.Upload, SyncRestrictions.None, new WorkState()));
+			Assert.Equal(SyncItemState.Modified, m_repository.Records["later"].State);
 		}
 
 		[Fact]
