@@ -50,10 +50,10 @@ namespace Lorvinix.Sync.Patch
 				throw new InvalidOperationException("A patch cannot be applied to a patch.");
 
 			// apply the patch
-			var ap = JsonPatchDraft01.FromJArray(Patch.Operations);
+			var jsonPatch = JsonPatchDraft01.FromJArray(Patch.Operations);
 			var token = item.ToJToken(s_jsonOutputSettings);
 			PrepareJTokenForPatching(token);
-			ap.ApplyTo(ref token);
+			jsonPatch.ApplyTo(ref token);
 
 			// verify the "patch check"
 			VerifyPatchCheck(patchableItem, token);
@@ -100,16 +100,15 @@ namespace Lorvinix.Sync.Patch
 
 			// create the patch
 			var newRevisionNumber = item.RevisionNumber != RevisionNumber ? item.RevisionNumber : null;
-			var ap = JsonPatchDraft01.Create(fromToken, toToken);
+			var jsonPatch = JsonPatchDraft01.Create(fromToken, toToken);
 
 			// don't return a patch that saves too little
-			var byteCountSaved = ap.ByteCountSaved;
-			var byteCountAdded = byteCountSaved.HasValue ? byteCountSaved.GetValueOrDefault() - 30 : (int?) null;
-			if (byteCountAdded < MinimumRequiredByteCountSaved)
+			var byteCountSaved = jsonPatch.ByteCountSaved;
+			var netByteCountSaved = byteCountSaved.HasValue ? byteCountSaved.GetValueOrDefault() - 30 : (int?) null;
+			if (netByteCountSaved < MinimumRequiredByteCountSaved)
 				return null;
 
-			var rv = newRevisionNumber;
-			var operations = ap.ToJArray();
+			var operations = jsonPatch.ToJArray();
 
 			var patch = new TSyncItem
 			{
@@ -119,7 +118,7 @@ namespace Lorvinix.Sync.Patch
 				ModifiedDate = ModifiedDate,
 				Patch = new SyncItemPatch
 				{
-					RevisionNumber = rv,
+					RevisionNumber = newRevisionNumber,
 					Operations = operations,
 				},
 				PatchCheck = CreatePatchCheck(toToken),
@@ -136,10 +135,10 @@ namespace Lorvinix.Sync.Patch
 
 		protected override bool IsEquivalentToCore(SyncItem other)
 		{
-			var otherJSPIV1 = other as TSyncItem;
-			return otherJSPIV1 != null &&
-				Equivalence.AreEquivalent(Patch, otherJSPIV1.Patch) &&
-				PatchCheck == otherJSPIV1.PatchCheck;
+			var otherItem = other as TSyncItem;
+			return otherItem != null &&
+				Equivalence.AreEquivalent(Patch, otherItem.Patch) &&
+				PatchCheck == otherItem.PatchCheck;
 		}
 
 		static readonly JsonInputSettings s_jsonInputSettings = SyncJsonUtility.CreateInputSettings<TSyncItem>();

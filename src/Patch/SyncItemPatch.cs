@@ -21,10 +21,10 @@ namespace Lorvinix.Sync.Patch
 
 		public SyncItemPatch Clone()
 		{
-			var rvp = new SyncItemPatch { RevisionNumber = RevisionNumber };
+			var clone = new SyncItemPatch { RevisionNumber = RevisionNumber };
 			if (Operations != null)
-				rvp.Operations = (JArray) Operations.DeepClone();
-			return rvp;
+				clone.Operations = (JArray) Operations.DeepClone();
+			return clone;
 		}
 	}
 }
