@@ -89,27 +89,27 @@ namespace Lorvinix.Sync.Server
             var items = result.Items;
             if (items != null)
             {
-                long? highestRevisionNumberA = null;
-                string highestRevisionNumberIdA = null;
+                long? highestRevisionNumber = null;
+                string highestRevisionNumberId = null;
                 foreach (var item in items)
                 {
                     if (item.Id == null || item.RevisionNumber == null)
                         return false;
-                    if (highestRevisionNumberA != null)
+                    if (highestRevisionNumber != null)
                     {
-                        if (item.RevisionNumber.Value < highestRevisionNumberA.Value)
+                        if (item.RevisionNumber.Value < highestRevisionNumber.Value)
                             return false;
-                        else if (item.RevisionNumber == highestRevisionNumberA)
+                        else if (item.RevisionNumber == highestRevisionNumber)
                         {
-                            if (string.CompareOrdinal(item.Id, highestRevisionNumberIdA) < 0)
+                            if (string.CompareOrdinal(item.Id, highestRevisionNumberId) < 0)
                                 return false;
                         }
-                        else if (item.RevisionNumber > highestRevisionNumberA)
-                            highestRevisionNumberA = item.RevisionNumber;
+                        else if (item.RevisionNumber > highestRevisionNumber)
+                            highestRevisionNumber = item.RevisionNumber;
                     }
                     else
-                        highestRevisionNumberA = item.RevisionNumber;
-                    highestRevisionNumberIdA = item.Id;
+                        highestRevisionNumber = item.RevisionNumber;
+                    highestRevisionNumberId = item.Id;
                 }
             }
             return true;
