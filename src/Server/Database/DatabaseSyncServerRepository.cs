@@ -72,8 +72,8 @@ namespace Lorvinix.Sync.Server.Database
 				{
 					// apply patch
 					TSyncItem item = default(TSyncItem);
-					string unabletoApplyPatchErrorMessage = null;
-					JObject unabletoApplyPatchDebugDetails = null;
+					string unableToApplyPatchErrorMessage = null;
+					JObject unableToApplyPatchDebugDetails = null;
 					try
 					{
 						item = ApplyPatchIfAny(context, userId, submittedItem);
@@ -81,14 +81,14 @@ namespace Lorvinix.Sync.Server.Database
 					catch (JsonPatchException ex)
 					{
 						var unableToApplyPatchException = ex as SyncItemPatchException;
-						unabletoApplyPatchErrorMessage = ex.Message;
+						unableToApplyPatchErrorMessage = ex.Message;
 
 						if (unableToApplyPatchException != null)
 						{
-							unabletoApplyPatchDebugDetails = new JObject();
-							unabletoApplyPatchDebugDetails["originalItem"] =
+							unableToApplyPatchDebugDetails = new JObject();
+							unableToApplyPatchDebugDetails["originalItem"] =
 								JsonUtility.ToJToken(unableToApplyPatchException.OriginalSyncItem);
-							unabletoApplyPatchDebugDetails["patchItem"] =
+							unableToApplyPatchDebugDetails["patchItem"] =
 								JsonUtility.ToJToken(unableToApplyPatchException.PatchableSyncItem);
 						}
 					}
@@ -98,8 +98,8 @@ namespace Lorvinix.Sync.Server.Database
 						{
 							ErrorCode = "unableToApplyPatch",
 							SubmittedItemId = submittedItem.Id,
-							ErrorMessage = unabletoApplyPatchErrorMessage,
-							DebugDetails = unabletoApplyPatchDebugDetails
+							ErrorMessage = unableToApplyPatchErrorMessage,
+							DebugDetails = unableToApplyPatchDebugDetails
 						});
 						continue;
 					}
