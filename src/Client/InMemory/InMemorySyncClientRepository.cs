@@ -443,7 +443,7 @@ namespace Lorvinix.Sync.Client.InMemory
                     foreach (Record record in m_records)
                     {
                         record.State = SyncClientItemState.Modified;
-                        record.Item.RevisionNumber = (long?)null;
+                        record.Item.RevisionNumber = null;
                     }
 
                     // The milestones belong to the old server.

@@ -323,7 +323,7 @@ namespace Lorvinix.Sync.Server.Database
 				var itemsEndMilestone = (latestItemEntities == null ? default(SyncMilestone) : latestItemEntities.Milestone);
 
 				// only patch items that the client hasn't explicitly requested, since it's already patched those
-				var shouldNotPatch = (HashSet<string>)null;
+				HashSet<string> shouldNotPatch = null;
 				if (itemMilestone.RevisionNumber > 0 && settings.CanPatch && ShouldCreatePatches())
 					shouldNotPatch = new HashSet<string>(settings.RequestedItemIds.EmptyIfNull());
 
@@ -386,9 +386,7 @@ namespace Lorvinix.Sync.Server.Database
 				return null;
 
 			var originalItem = CreateSyncItemFromRevision(context, entity, item.Id);
-			var newItem = (TSyncItem)patchableItem.ApplyPatchTo(originalItem);
-
-			return newItem;
+			return (TSyncItem)patchableItem.ApplyPatchTo(originalItem);
 		}
 
 		///<summary>Creates a forward difference patch for an item from a given revision.</summary>

@@ -434,10 +434,7 @@ namespace Lorvinix.Sync.Server.Database
 			if (baseItem == null)
 				return null;
 
-			TSyncItem patchedItem = (TSyncItem) patchItem.ApplyPatchTo(baseItem);
-			TSyncItem patchableItem = patchedItem as TSyncItem;
-
-			return patchableItem;
+			return (TSyncItem) patchItem.ApplyPatchTo(baseItem);
 		}
 
 		// If the client already has the item with the last known revision, i.e. matches
