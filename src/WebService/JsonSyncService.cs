@@ -90,11 +90,11 @@ namespace Lorvinix.Sync.WebService
                 if (result == null)
                     throw CreateExceptionForCommonErrorWithRequest("SubmitItems", request.ClientIds, response);
 
-                if (result.Version != 0)
+                if (result.Version != SyncSubmitResult<SyncItem>.CurrentVersion)
                 {
                     throw new SyncClientException(StringUtility.FormatInvariant(c_unsupportedVersionMessageFormat,
                                                                                 result.Version,
-                                                                                0));
+                                                                                SyncSubmitResult<SyncItem>.CurrentVersion));
                 }
 
                 return result;
@@ -134,11 +134,11 @@ namespace Lorvinix.Sync.WebService
                 if (result == null)
                     throw CreateExceptionForCommonErrorWithRequest("GetLatestItems", request.ClientIds, response);
 
-                if (result.Version != 0)
+                if (result.Version != SyncLatestItemsResult<SyncItem>.CurrentVersion)
                 {
                     throw new SyncClientException(StringUtility.FormatInvariant(c_unsupportedVersionMessageFormat,
                                                                                 result.Version,
-                                                                                0));
+                                                                                SyncLatestItemsResult<SyncItem>.CurrentVersion));
                 }
 
                 result.Items = result.Items.EmptyIfNull().Select(SyncUtility.ReplaceInvalidSyncItem).NullIfEmpty ();
