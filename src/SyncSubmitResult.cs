@@ -87,7 +87,7 @@ namespace Lorvinix.Sync
                 Errors = Errors.EmptyIfNull().Concat(Conflicts.EmptyIfNull().Where(x => !x.CanCast<T>()).Select(x => new SyncError
                 {
                     SubmittedItemId = x.SubmittedItemId,
-                    ErrorCode = "invalidItemDownloaded",
+                    ErrorCode = SyncErrorCode.InvalidItemDownloaded,
                 })).ToReadOnlyCollection().NullIfEmpty()
             };
         }

@@ -72,7 +72,7 @@ namespace Lorvinix.Sync.Server
                         {
                             SubmittedItemId = submittedId,
                             ErrorMessage = ex.Message,
-                            ErrorCode = "invalidItemUploaded",
+                            ErrorCode = SyncErrorCode.InvalidItemUploaded,
                             DebugDetails = JsonUtility.ToJToken(item),
                         });
                     }
@@ -137,7 +137,7 @@ namespace Lorvinix.Sync.Server
             if (readonlyItems.Where(x => !(x is TSyncItem)).Any())
             {
                 result.Errors = result.Errors.EmptyIfNull().Concat(readonlyItems.Where(x => !(x is TSyncItem))
-                    .Select(x => new SyncError { SubmittedItemId = x.Id, ErrorCode = "invalidItemUploaded" }));
+                    .Select(x => new SyncError { SubmittedItemId = x.Id, ErrorCode = SyncErrorCode.InvalidItemUploaded }));
             }
             return result;
         }
@@ -155,7 +155,7 @@ namespace Lorvinix.Sync.Server
         {
             return new SyncSubmitResult<TSyncItem>
             {
-                Errors = items.Select(item => new SyncError { SubmittedItemId = item.Id, ErrorCode = "wrongServerId" }),
+                Errors = items.Select(item => new SyncError { SubmittedItemId = item.Id, ErrorCode = SyncErrorCode.WrongServerId }),
             };
         }
     }

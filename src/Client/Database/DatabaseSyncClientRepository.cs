@@ -255,11 +255,11 @@ namespace Lorvinix.Sync.Client.Database
 					SyncClientItemState? clientState = GetItemState(id);
 
 					// Submitted items not marked as synced were modified again since syncing began or deleted. We leave these as-is for the next time.
-					if (error.ErrorCode == "noPermission")
+					if (error.ErrorCode == SyncErrorCode.NoPermission)
 					{
 						DoLosePermission(id, clientState, changedItems, syncResult);
 					}
-					else if (error.ErrorCode == "pendingSubmit")
+					else if (error.ErrorCode == SyncErrorCode.PendingSubmit)
 					{
 						// This item is pending submit, so we aren't able to update it since the data isn't quite final yet. We quietly leave it alone
 						// and wait for the submit to complete, which will result in the item becoming successfully submitted.

@@ -167,7 +167,7 @@ namespace Lorvinix.Sync.Client.InMemory
                     string itemId = error.SubmittedItemId;
                     Record record = m_records.SingleOrDefault(x => x.Item.Id == itemId);
 
-                    if (record != null && error.ErrorCode == "noPermission")
+                    if (record != null && error.ErrorCode == SyncErrorCode.NoPermission)
                     {
                         // Lost permission for item, because it was moved either to
                         // a space we lost permission for or to an archive. Server did
@@ -175,7 +175,7 @@ namespace Lorvinix.Sync.Client.InMemory
                         DoLosePermission(itemId, record.State, syncResult);
                         continue;
                     }
-                    if (error.ErrorCode != "pendingSubmit")
+                    if (error.ErrorCode != SyncErrorCode.PendingSubmit)
                     {
                         // Any error other than "pendingSubmit" is considered a server error.
                         // Mark the item as SubmitError, so that it is not resubmitted in the next sync.

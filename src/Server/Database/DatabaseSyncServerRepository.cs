@@ -96,7 +96,7 @@ namespace Lorvinix.Sync.Server.Database
 					{
 						errors.Add(new SyncError
 						{
-							ErrorCode = "unableToApplyPatch",
+							ErrorCode = SyncErrorCode.UnableToApplyPatch,
 							SubmittedItemId = submittedItem.Id,
 							ErrorMessage = unableToApplyPatchErrorMessage,
 							DebugDetails = unableToApplyPatchDebugDetails

@@ -91,7 +91,7 @@ namespace Lorvinix.Sync.Server.Database
 					{
 						errors.Add(new SyncError
 						{
-							ErrorCode = "unableToApplyPatch",
+							ErrorCode = SyncErrorCode.UnableToApplyPatch,
 							SubmittedItemId = submittedItem.Id,
 							ErrorMessage = patchApplicationFailureReason,
 							DebugDetails = patchApplicationFailureDebugDetails,

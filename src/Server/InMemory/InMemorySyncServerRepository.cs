@@ -67,7 +67,7 @@ namespace Lorvinix.Sync.Server.InMemory
 					var foundRecord = m_records.Where(record => record.Item.Id == itemId).OrderByDescending(record => record.Item.RevisionNumber).FirstOrDefault();
 					if (userId != null && foundRecord != null && !UserHasAccess(userId, itemId))
 					{
-						errors.Add(new SyncError { SubmittedItemId = itemId, ErrorCode = "noPermission" });
+						errors.Add(new SyncError { SubmittedItemId = itemId, ErrorCode = SyncErrorCode.NoPermission });
 						continue;
 					}
 
