@@ -3,7 +3,7 @@
  * each public member to a matching protected abstract Core method that a subclass implements. Type
  * conversion happens only at the edges: gathered items are widened to SyncItem, and submit results
  * are cast to the item type before they reach the subclass. Apart from the ItemModified event,
- * this class keeps no state. The shown code enforces no order among the calls, so any order is
+ * this class keeps no state. It enforces no order among the calls, so any order is
  * kept by the subclass and its caller.
  */
 using System.Collections.Generic;
