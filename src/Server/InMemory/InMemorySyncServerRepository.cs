@@ -136,12 +136,12 @@ namespace Lorvinix.Sync.Server.InMemory
 				}
 
 				// get all items
-				var items1 = m_records
+				var latestRecords = m_records
 					.GroupBy(record => record.Item.Id) // grouped by item ID
 					.Select(group => group.OrderByDescending(record => record.Item.RevisionNumber).First()); // that have the highest revision number within their group (that is, each item in its latest version)
-				if (userId != null) items1 = items1.Where(record => UserHasAccess(userId, record.Item.Id));    // filtered to those the user has access to
-				if (clientId != null && uploadedItemIds != null && uploadedItemIds.Any()) items1 = items1.Where(record => record.ClientId != clientId || !uploadedItemIds.Contains(record.Item.Id));  // excluding the client's own items that the client has just uploaded
-				var items2 = items1.Select(record => record.Item);   // as items
+				if (userId != null) latestRecords = latestRecords.Where(record => UserHasAccess(userId, record.Item.Id));    // filtered to those the user has access to
+				if (clientId != null && uploadedItemIds != null && uploadedItemIds.Any()) latestRecords = latestRecords.Where(record => record.ClientId != clientId || !uploadedItemIds.Contains(record.Item.Id));  // excluding the client's own items that the client has just uploaded
+				var latestItems = latestRecords.Select(record => record.Item);   // as items
 
 				// filter based on milestone
 				if (milestones.ItemMilestone.HasValue)
@@ -150,20 +150,20 @@ namespace Lorvinix.Sync.Server.InMemory
 					if (requestedItemIds != null && requestedItemIds.Any())
 					{
 						// include requested items, even though they're older than the client's last-known item revision
-						items2 = items2.Where(item => SyncMilestone.FromSyncItem(item) > latestItemRevision || requestedItemIds.Contains(item.Id));
+						latestItems = latestItems.Where(item => SyncMilestone.FromSyncItem(item) > latestItemRevision || requestedItemIds.Contains(item.Id));
 					}
 					else  // not sending any requested items
 					{
-						items2 = items2.Where(item => SyncMilestone.FromSyncItem(item) > latestItemRevision);
+						latestItems = latestItems.Where(item => SyncMilestone.FromSyncItem(item) > latestItemRevision);
 					}
 				}
 
 				// filter based on milestone and deleted state
-				items2 = items2.Where(item => !item.IsDeleted || !IsClientIgnorantOfDeletedItem(clientId, milestones.ItemMilestone, item));
+				latestItems = latestItems.Where(item => !item.IsDeleted || !IsClientIgnorantOfDeletedItem(clientId, milestones.ItemMilestone, item));
 
 				// load the results from a query to guarantee it's not an IEnumerable that can be enumerated multiple times
 				// also sort by revision number; tie-break by item ID
-				var items = items2.OrderBy(item => item.RevisionNumber).ThenBy(item => item.Id, StringComparer.Ordinal).ToList().AsReadOnly();
+				var items = latestItems.OrderBy(item => item.RevisionNumber).ThenBy(item => item.Id, StringComparer.Ordinal).ToList().AsReadOnly();
 
 				// set up the result
 				result.Permissions = permissions.NullIfEmpty();
